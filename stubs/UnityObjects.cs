@@ -259,9 +259,10 @@ namespace UnityEngine
         internal void Simulate(float dt)
         {
             Vector3 p = transform.position, v = linearVelocity;
-            if (p.y > 0f || v.y > 0f) { v.y -= 9.81f * dt; }
+            bool inAir = p.y > 0f || v.y > 0f;
+            if (inAir) { v.y -= 9.81f * dt; }
             p += v * dt;
-            if (p.y <= 0f) { p.y = 0f; v.y = Mathf.Max(0f, v.y); }
+            if (p.y <= 0f) { p.y = 0f; v = inAir ? Vector3.zero : new Vector3(v.x, 0f, v.z); }
             transform.position = p; linearVelocity = v;
         }
     }

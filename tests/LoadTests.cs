@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -6,7 +7,7 @@ namespace SkywingCape.Tests
     public class LoadTests
     {
         [Fact]
-        public void LoadingBindsAllSectionsAndKeepsAUsersValue()
+        public void LoadingBindsAllSectionsKeepsAUsersValueAndLoadsTheBundle()
         {
             using (Session game = new Session("[ClothBridge]\nMaxWinkelGrad = 20\n"))
             {
@@ -17,7 +18,25 @@ namespace SkywingCape.Tests
                 }
                 Assert.Contains("MaxWinkelGrad = 20", settings);
                 Assert.Contains("Winkel=20,", game.Log);
+                Assert.Contains("SWC Animation: Rigged-Cape gefunden", game.Log);
             }
+        }
+
+        [Fact]
+        public void WithoutTheBundleTheSettingsStillLoadAndNoCapeIsWorn()
+        {
+            string bundle = Path.Combine(AppContext.BaseDirectory, "skywingcape_animated");
+            File.Move(bundle, bundle + ".away");
+            try
+            {
+                using var game = new Session();
+                game.Equip();
+                game.Play(0.5f);
+                Assert.Contains("[Warning:SkywingCape] SWC Animation: Bundle nicht gefunden (statische Vorschau als Fallback): " + bundle, game.Log);
+                Assert.Contains("[Pin25]", File.ReadAllText(game.ConfigFile));
+                Assert.Null(game.Cape);
+            }
+            finally { File.Move(bundle + ".away", bundle); }
         }
     }
 }

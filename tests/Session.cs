@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using BepInEx;
+using BepInEx.Configuration;
 using SkywingCape;
 using UnityEngine;
 using Xunit;
@@ -36,10 +39,59 @@ namespace SkywingCape.Tests
         }
 
         public string Log { get { return log.ToString(); } }
-
-        public void Play(float seconds)
+        public Rigidbody Body { get { return Player.GetComponent<Rigidbody>(); } }
+        public Transform Visual { get { return Player.transform.Find("Visual"); } }
+        public Transform Cape { get { return Bone("SWC_ANIMATED_LOCAL_ONLY"); } }
+        public Animator Animator { get { return Cape.GetComponent<Animator>(); } }
+        public SkinnedMeshRenderer[] Feathers { get { return Cape.GetComponentsInChildren<SkinnedMeshRenderer>(true); } }
+        public MeshRenderer[] Displays
         {
-            for (int i = 0; i < Math.Max(1, (int)Math.Round(seconds * 60f)); i++) { UnityEngine.Frames.Step(1f / 60f); }
+            get { return Cape.GetComponentsInChildren<MeshRenderer>(true).Where(r => r.name == "SWC_Pin25_Display" && r.enabled && r.gameObject.activeInHierarchy).ToArray(); }
+        }
+        /// <summary>The vanilla shoulder models' renderers.</summary>
+        public Renderer[] Vanilla
+        {
+            get { return Player.GetComponentsInChildren<Renderer>(true).Where(r => r.transform.parent == Visual && r.name != "Body").ToArray(); }
+        }
+
+        public Transform Bone(string name)
+        {
+            return Player.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
+        }
+
+        public bool InState(string state)
+        {
+            return Animator.GetCurrentAnimatorStateInfo(0).IsName("Base Layer." + state);
+        }
+
+        public void Equip(string item = "SkywingCape") { Player.GetComponent<VisEquipment>().SetShoulderItem(item); }
+
+        public void Jump() { ZInput.Press("Jump"); Play(0f); }
+
+        public void Drop(float height) { Player.transform.position += Vector3.up * height; }
+
+        public void Land() { Player.transform.position = Vector3.zero; Body.linearVelocity = Vector3.zero; }
+
+        /// <summary>Changes a setting while the game runs, as a settings menu would.</summary>
+        public void Set<T>(string section, string key, T value)
+        {
+            object config = typeof(BaseUnityPlugin).GetProperty("Config", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(Manager.GetComponent<SkywingCapePlugin>());
+            ((ConfigFile)config).Bind(section, key, value, "").Value = value;
+        }
+
+        public void Play(float seconds, Action eachFrame = null)
+        {
+            for (int i = 0; i < Math.Max(1, (int)Math.Round(seconds * 60f)); i++)
+            {
+                eachFrame?.Invoke();
+                UnityEngine.Frames.Step(1f / 60f);
+            }
+        }
+
+        public static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f)
+        {
+            Assert.True((expected - actual).magnitude < tolerance, "expected " + expected + ", got " + actual);
         }
 
         public void Dispose()

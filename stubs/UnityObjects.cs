@@ -97,7 +97,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return (Transform)components[0]; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy
@@ -156,7 +155,6 @@ namespace UnityEngine
                 if (awake && !destroyed && gameObject.activeInHierarchy) { Frames.Call(this, value ? "OnEnable" : "OnDisable"); }
             }
         }
-        public bool isActiveAndEnabled { get { return enabledValue && gameObject.activeInHierarchy; } }
     }
 
     public class MonoBehaviour : Behaviour { }
@@ -176,10 +174,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
-        public int childCount { get { return children.Count; } }
-        public Transform GetChild(int index) { return children[index]; }
-        public Transform root { get { return parentTransform == null ? this : parentTransform.root; } }
+        public Transform parent { get { return parentTransform; } }
 
         public Vector3 position
         {
@@ -192,8 +187,8 @@ namespace UnityEngine
             set { localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
         }
         public Vector3 lossyScale { get { return parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale); } }
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
+        public Vector3 eulerAngles { get { return rotation.eulerAngles; } }
+        public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } }
         public Vector3 forward { get { return rotation * Vector3.forward; } }
         public Vector3 right { get { return rotation * Vector3.right; } }
         public Vector3 up { get { return rotation * Vector3.up; } }
@@ -207,7 +202,6 @@ namespace UnityEngine
         }
         public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
 
-        public void SetParent(Transform newParent) { SetParent(newParent, true); }
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 p = position, s = lossyScale;
@@ -238,9 +232,7 @@ namespace UnityEngine
         }
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 TransformVector(Vector3 v) { return localToWorldMatrix.MultiplyVector(v); }
-        public Vector3 TransformDirection(Vector3 v) { return rotation * v; }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
-        public void Rotate(Vector3 axis, float angle) { localRotation = localRotation * Quaternion.AngleAxis(angle, axis); }
     }
 
     public static class Time

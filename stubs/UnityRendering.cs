@@ -162,7 +162,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
-        public bool isEmpty { get { return colors.Count == 0; } }
         public void SetColor(int id, Color value) { colors[id] = value; }
         public Color GetColor(int id) { return colors.TryGetValue(id, out Color c) ? c : new Color(0f, 0f, 0f, 0f); }
         public void Clear() { colors.Clear(); }

@@ -4,6 +4,12 @@ using System;
 
 namespace SkywingCape
 {
+    /// <summary>
+    /// Order -100 runs LateUpdate before the plug-in turns the closed cape against the chest, so
+    /// the vanilla cape is measured in the cape's frame as placed on the chest and a chest twist
+    /// is not read as swing.
+    /// </summary>
+    [DefaultExecutionOrder(-100)]
     public sealed class SkywingCapeClothFollower : MonoBehaviour
     {
         private ManualLogSource _log;

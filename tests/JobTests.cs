@@ -107,6 +107,11 @@ namespace SkywingCape.Tests
             Assert.True(tip.localRotation == Quaternion.identity);
             Renderer vanilla = game.Vanilla.Single();
             Assert.True(vanilla.enabled && vanilla.forceRenderingOff);
+            // A chest twist turns the vanilla cape with the chest while the closed cape is turned
+            // back against it; that is no swing.
+            game.Bone("Spine2").localRotation = Quaternion.Euler(0f, 30f, 0f);
+            game.Play(1f);
+            Assert.True(Quaternion.Angle(Quaternion.identity, tip.localRotation) < 1f);
 
             game.Play(0.5f, () => game.Body.linearVelocity = new Vector3(0f, 0f, 6f));
             Assert.True(Quaternion.Angle(Quaternion.identity, tip.localRotation) > 1f);

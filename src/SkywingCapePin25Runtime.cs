@@ -128,23 +128,23 @@ namespace SkywingCape
                 using (BinaryReader r = new BinaryReader(new MemoryStream(bytes, false)))
                 {
                     Need(Encoding.ASCII.GetString(r.ReadBytes(4)) == "SWK1", "Kalibrierdatei: Format falsch.");
-                    int points = r.ReadInt32(); int feats = r.ReadInt32(); int cd = r.ReadInt32(); int wd = r.ReadInt32();
-                    Need(points == d.rest.Length && feats == FeatureCount && cd == 270 && wd == 30, "Kalibrierdatei: Header falsch.");
+                    int points = r.ReadInt32(); int feats = r.ReadInt32(); int samples = r.ReadInt32(); int wd = r.ReadInt32();
+                    Need(points == d.rest.Length && feats == FeatureCount && samples == 270 && wd == 30, "Kalibrierdatei: Header falsch.");
                     // The expected size is 20 header bytes (tag plus four ints), 16 bytes per
                     // point for rest position and pin, 12 bytes per point per feature field, and
                     // 24 bytes per input sample. For 1089 points, 21 features and 270 samples: 20
                     // + 17424 + 274428 + 6480 = 298352 bytes.
-                    Need(r.BaseStream.Length == 20L + points * 16L + points * 12L * feats + cd * 24L, "Kalibrierdatei: Laenge falsch.");
+                    Need(r.BaseStream.Length == 20L + points * 16L + points * 12L * feats + samples * 24L, "Kalibrierdatei: Laenge falsch.");
                     for (int i = 0; i < points; i++)
                         Need((ReadVector(r) - d.rest[i]).sqrMagnitude < 1e-12f, "Kalibrierung: Ruheform abweichend.");
                     for (int i = 0; i < points; i++)
                         Need(Mathf.Abs(r.ReadSingle() - d.pin[i]) < 1e-7f, "Kalibrierung: Pin-Gewichte abweichend.");
-                    Calibration c = new Calibration(); c.fields = new Vector3[feats][]; c.commands = new Vector3[cd]; c.winds = new Vector3[cd];
+                    Calibration c = new Calibration(); c.fields = new Vector3[feats][]; c.commands = new Vector3[samples]; c.winds = new Vector3[samples];
                     for (int f = 0; f < feats; f++) { c.fields[f] = new Vector3[points];
                         for (int i = 0; i < points; i++)
                         {   Vector3 v = ReadVector(r); Need(Finite(v.x) && Finite(v.y) && Finite(v.z) && v.magnitude < 3f, "Kalibrierung: Feld ungueltig."); Need(i >= d.cols || v.sqrMagnitude < 1e-12f, "Kalibrierung: Nackenpunkt nicht fixiert."); c.fields[f][i] = v; }
                     }
-                    for (int i = 0; i < cd; i++)
+                    for (int i = 0; i < samples; i++)
                     {   c.commands[i] = ReadVector(r); c.winds[i] = ReadVector(r);
                         for (int k = 0; k < 3; k++) Need(Finite(c.commands[i][k]) && c.commands[i][k] >= 0f && c.commands[i][k] <= 1.00001f && Finite(c.winds[i][k]) && c.winds[i][k] >= 0f && c.winds[i][k] < 2f, "Kalibrierung: Eingangsdaten ungueltig."); }
                     // The first input sample must be windless.
@@ -353,7 +353,7 @@ namespace SkywingCape
             // This builds the normal equations of a least-squares linear map around the centroids.
             // s is the covariance of the source points and g is their cross-covariance with the
             // mesh points.
-            for (int i = 0; i < c; i++) { Vector3 left = map.original[i] - p, right = cv[i] - q; for (int r = 0; r < 3; r++) for (int o = 0; o < 3; o++) { s[r, o] += (double)left[r] * left[o]; g[r, o] += (double)left[r] * right[o]; } }
+            for (int i = 0; i < c; i++) { Vector3 source = map.original[i] - p, target = cv[i] - q; for (int r = 0; r < 3; r++) for (int o = 0; o < 3; o++) { s[r, o] += (double)source[r] * source[o]; g[r, o] += (double)source[r] * target[o]; } }
             double[,] w = new double[3, 6]; for (int r = 0; r < 3; r++) for (int o = 0; o < 3; o++) { w[r, o] = s[r, o]; w[r, o + 3] = g[r, o]; }
             // Gauss-Jordan elimination with partial pivoting on the 3x6 block [s | g]. A pivot
             // near zero means the source points are nearly flat or collinear, and the fit throws.
@@ -425,7 +425,7 @@ namespace SkywingCape
         }
         private static void LoadFiles()
         {
-            // Keep immutable file contents across recorreate/reload while still creating
+            // Keep immutable file contents across recreate/reload while still creating
             // fresh mutable MonoBehaviour state and Unity meshes for each feather.
             if (cachedData != null && cachedCalibration != null) return;
             Data d = ReadData(File.ReadAllBytes(Path.Combine(folder, "SWC_Pin25_v0111.bytes")));
@@ -642,7 +642,7 @@ namespace SkywingCape
         private static void SkinLocalFast(Surface s)
         {   // Same lossless operands/order for affine bone weights and normalized sums;
             // differences can only be the normal floating-summation noise, never a
-            // different source value. Latest pose was already read by the A/B entry.
+            // different source value. RefreshSkinPose has already read the latest pose.
             int count=s.basePositions.Length;
             bool normals=s.morphNormals!=null;
             bool tangents=s.morphTangents!=null;
@@ -873,16 +873,16 @@ namespace SkywingCape
                 SkinLocal(s, false, false); s.baked.vertices=s.positions;
                 Need(s.baked.vertexCount==s.ids.Length, "Skinning Vertexzahl falsch: "+s.map.name);
                 float fit; Matrix4x4 t=s.skin.transform.localToWorldMatrix*Fit(s.map, s.baked, s.ids, out fit);
-                float t_scale = AxisScale(t);
-                Need(Finite(t_scale) && t_scale>=0.05f && t_scale<=6f, "Rig-Weltbasis ausserhalb Spielmassstab: "+t_scale.ToString("G6")+"; Originalmodell bleibt aktiv.");
+                float scale = AxisScale(t);
+                Need(Finite(scale) && scale>=0.05f && scale<=6f, "Rig-Weltbasis ausserhalb Spielmassstab: "+scale.ToString("G6")+"; Originalmodell bleibt aktiv.");
                 if(found==0)
-                {   spineTransform=t; spineScale=t_scale; }
+                {   spineTransform=t; spineScale=scale; }
                 else
                 {   float delta=(spineTransform.MultiplyPoint3x4(Vector3.zero)-t.MultiplyPoint3x4(Vector3.zero)).magnitude/spineScale;
                     foreach(Vector3 axis in new[]{Vector3.right,Vector3.up,Vector3.forward}) delta=Mathf.Max(delta,(spineTransform.MultiplyVector(axis)-t.MultiplyVector(axis)).magnitude/spineScale);
                     Need(delta<1.5e-2f, "Mittelfluegel-Basen abweichend: "+delta.ToString("F5")); }
                 ++found;
-                log.LogInfo("SWC Pin25 Basis | "+s.map.name+" | Welt/Quellmeter "+t_scale.ToString("G6")+" | Fit "+fit.ToString("F6")+" m");
+                log.LogInfo("SWC Pin25 Basis | "+s.map.name+" | Welt/Quellmeter "+scale.ToString("G6")+" | Fit "+fit.ToString("F6")+" m");
             }
             Need(found==2, "Zwei Mittelfluegel als Referenz erwartet.");
             // rigToModel is stored relative to this transform so that RigToWorld follows the
@@ -952,19 +952,19 @@ namespace SkywingCape
             Vector3 topWorld=toWorld.MultiplyPoint3x4(drapeTopRig);
             Vector3 hemWorld=toWorld.MultiplyPoint3x4(drapeHemRig);
             Vector3 travel=hemWorld-topWorld;
-            float topPost=Vector3.Dot(topWorld-owner.transform.position,hangback);
-            float hemPost=Vector3.Dot(hemWorld-owner.transform.position,hangback);
+            float topRear=Vector3.Dot(topWorld-owner.transform.position,hangback);
+            float hemRear=Vector3.Dot(hemWorld-owner.transform.position,hangback);
             // This is the angle of the neck-to-hem line away from vertical, toward the back
             // direction, and it is only logged. The 0.05 floor keeps a flat or upward line from
             // dividing by zero.
             neutralBackAngle=Mathf.Atan2(Vector3.Dot(travel,hangback),Mathf.Max(.05f,-travel.y))*Mathf.Rad2Deg;
             float target=Mathf.Clamp(restClearance.Value,0.15f,.65f)*ws;
-            float usableTarget=Mathf.Max(target,topPost-.045f*ws);
+            float usableTarget=Mathf.Max(target,topRear-.045f*ws);
             float neutralMax=.65f*ws, windowMax=.3f*ws;
             float gate=Mathf.Clamp01(drapeStrength.Value);
-            // Worked example at ws 1: target 0.28, topPost 0.10, hemPost 0.20 give usableTarget
+            // Worked example at ws 1: target 0.28, topRear 0.10, hemRear 0.20 give usableTarget
             // 0.28 and backTarget 0.08. Results are clamped to between -0.65*ws and 0.30*ws.
-            float backTarget=Mathf.Clamp(usableTarget-hemPost,-neutralMax,windowMax)*gate;
+            float backTarget=Mathf.Clamp(usableTarget-hemRear,-neutralMax,windowMax)*gate;
             float sideTarget=Mathf.Clamp(-Vector3.Dot(travel,hangside),-.25f*ws,.25f*ws)*gate;
             float dt=Mathf.Clamp(Time.deltaTime,0f,.1f);
             Vector3 velocity=body!=null ? Vector3.ProjectOnPlane(body.linearVelocity,Vector3.up) : Vector3.zero;
@@ -991,7 +991,7 @@ namespace SkywingCape
             drapeVelocity=(drapeVelocity-8f*shortageSpeed)*decay;
             if(gate<=0f) drapeOffset=drapeVelocity=Vector2.zero;
             // Preserve only the raised portion of the already-smooth neutral Ruhefall.
-            float positiveRest=Mathf.Max(drapeOffset.x,Mathf.Min(0f,target-hemPost));
+            float positiveRest=Mathf.Max(drapeOffset.x,Mathf.Min(0f,target-hemRear));
             correctedBackShift=positiveRest;
             drapeWorld=hangback*positiveRest+hangside*drapeOffset.y;
             Need(Finite(drapeWorld.sqrMagnitude) && drapeWorld.magnitude<1.0f*ws, "Ruhefall-Korrektur ungueltig.");
@@ -1057,7 +1057,7 @@ namespace SkywingCape
         private void LateUpdate()
         {
             if (!ready) return;
-            bool measuring = perfLog != null && perfLog.Value; long frameStarted = measuring ? Stamp() : 0; bool rebuilt=false; double meshMs=0;
+            bool measuring = Measuring; long frameStarted = measuring ? Stamp() : 0; bool rebuilt=false; double meshMs=0;
             try
             {
                 // The runtime disables itself when the player or animator is gone or the config
@@ -1093,7 +1093,7 @@ namespace SkywingCape
                 // transitions rebuild every frame, and hz <= 0 rebuilds every frame as well.
                 bool rebuild = hz<=0 || now>=meshNext || !stable || !wasStable;
                 if(gate<=.0001f)
-                { if(lastShown>0) foreach(Surface s2 in surfaces) Deform(s2,0f);
+                { if(lastShown>0) foreach(Surface s in surfaces) Deform(s,0f);
                   lastShown=0; meshNext=now; }
                 else if(rebuild)
                 {
@@ -1109,8 +1109,8 @@ namespace SkywingCape
                     meshNext=(!stable || !wasStable || meshNext<now-interval)?now+interval:meshNext+interval;
                 }
                 wasStable=stable;
-                if(Time.time>=nextLog) { nextLog=Time.time+10f; int show=lastShown;
-                    log.LogInfo("SWC Pin25 v0.13.1c | Fold "+fold.ToString("F3")+" | Cloth "+gate.ToString("P0")+" | Front "+front.ToString("F2")+" | Seite "+side.ToString("F2")+" | Bewegung "+solver.MaxDisplacement.ToString("F3")+" m | Ruhewinkel "+neutralBackAngle.ToString("F1")+" Grad | Saumkorrektur "+correctedBackShift.ToString("F3")+" m | Windfreigabe Saum "+release[2].ToString("P0")+" | StoffFreiheit "+freedom.ToString("F2")+" | Display "+show+"/10"); }
+                if(Time.time>=nextLog) { nextLog=Time.time+10f;
+                    log.LogInfo("SWC Pin25 v0.13.1c | Fold "+fold.ToString("F3")+" | Cloth "+gate.ToString("P0")+" | Front "+front.ToString("F2")+" | Seite "+side.ToString("F2")+" | Bewegung "+solver.MaxDisplacement.ToString("F3")+" m | Ruhewinkel "+neutralBackAngle.ToString("F1")+" Grad | Saumkorrektur "+correctedBackShift.ToString("F3")+" m | Windfreigabe Saum "+release[2].ToString("P0")+" | StoffFreiheit "+freedom.ToString("F2")+" | Display "+lastShown+"/10"); }
             }
             catch (Exception ex) { Fault(ex); }
             finally { if(measuring && ready) ReportPerf(frameStarted, rebuilt, meshMs); }
@@ -1128,8 +1128,8 @@ namespace SkywingCape
             Matrix4x4 worldToLocal=s.holder.transform.worldToLocalMatrix;
             // Only the 3x3 part is used. Cloth deltas are directions in rig units, and this maps
             // them to holder-local space including the rig scale.
-            Matrix4x4 world=worldToLocal * RigToWorld(); // Cloth is rigid in rig space: direction only.
-            float w00=world.m00,w01=world.m01,w02=world.m02,w10=world.m10,w11=world.m11,w12=world.m12,w20=world.m20,w21=world.m21,w22=world.m22;
+            Matrix4x4 rigToLocal=worldToLocal * RigToWorld(); // Cloth is rigid in rig space: direction only.
+            float w00=rigToLocal.m00,w01=rigToLocal.m01,w02=rigToLocal.m02,w10=rigToLocal.m10,w11=rigToLocal.m11,w12=rigToLocal.m12,w20=rigToLocal.m20,w21=rigToLocal.m21,w22=rigToLocal.m22;
             for (int i=0;i<localClothDelta.Length;++i)
             {
                 Vector3 d=visualClothDelta[i]; float x=d.x,y=d.y,z=d.z;

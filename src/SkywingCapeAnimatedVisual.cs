@@ -324,16 +324,16 @@ namespace SkywingCape
             // Shortest signed difference, e.g. baseYaw 350 and heading 10 give turn 20.
             float turn = active ? Mathf.DeltaAngle(baseYaw, heading) : 0f;
             Quaternion headingBefore = Quaternion.AngleAxis(turn, Vector3.up);
-            Quaternion paintedHeading = Quaternion.AngleAxis(
+            Quaternion headingRot = Quaternion.AngleAxis(
                 baseYaw + turn, Vector3.up);
             Quaternion bankRot = Quaternion.AngleAxis(
                 -bank * blend, Vector3.forward);
-            Quaternion capeDelta = paintedHeading * bankRot
+            Quaternion capeDelta = headingRot * bankRot
                 * Quaternion.AngleAxis(-activeWingPitch, Vector3.right);
-            // Bank and wing pitch re-expressed about axes aligned to the painted heading.
+            // Bank and wing pitch re-expressed about axes aligned to the heading.
             Quaternion localDelta = capeDelta
-                * Quaternion.Inverse(paintedHeading);
-            Vector3 right = paintedHeading * Vector3.right;
+                * Quaternion.Inverse(headingRot);
+            Vector3 right = headingRot * Vector3.right;
             if (active && _rangeBodyRoot != null)
             {
                 _rangeBodyRoot.rotation = headingBefore * p.transform.rotation
@@ -373,10 +373,10 @@ namespace SkywingCape
                 foreach (Transform bone in RangeWingBones)
                 {
                     if (bone == null || WingSide(bone) != WingSide(root)) { continue; }
-                    float depth = Vector3.Dot(bone.position - pivotRef, right);
-                    if (Mathf.Abs(depth) > Mathf.Abs(reference))
+                    float reach = Vector3.Dot(bone.position - pivotRef, right);
+                    if (Mathf.Abs(reach) > Mathf.Abs(reference))
                     {
-                        reference = depth;
+                        reference = reach;
                     }
                 }
                 if (Mathf.Abs(reference) < 0.0001f) { continue; }
